@@ -673,10 +673,10 @@ namespace fwupgrade
                     return S19UPGRADE_STATUS.S19UPGRADE_FAILED;
                 }
                 DateTime testStart = DateTime.Now;
-                //Set stream to zero....
-                mStream.Seek(0, SeekOrigin.Begin);
-                // The header read above has already moved the stream, so record parsing needs the
-                // stream to start again from the beginning.
+                //Set stream to zero when one was given....
+                mStream?.Seek(0, SeekOrigin.Begin);
+                // The header read above has already moved a given stream, so record parsing needs
+                // it to start again from the beginning; without one both reads open the path.
                 s19RecordInfo s19rec = new s19RecordInfo();
                 s19rec.Parses19Records(ms19file, _data, mStream);
                 // Every mapping entry must have a matching record group. A count mismatch aborts
