@@ -69,7 +69,6 @@ namespace fwupgrade
         /// </summary>
         public REC_STATUS Parse(string _line)
         {
-            REC_STATUS status = REC_STATUS.REC_START;
             if (_line.Length < 4 || _line[0] != 'S' || _line[1] < '0' || _line[1] > '9' || _line[1] == '4' || _line.Length % 2 != 0)
             {
                 return REC_STATUS.REC_ERROR;
@@ -89,7 +88,6 @@ namespace fwupgrade
             {
                 return REC_STATUS.REC_ERROR;
             }
-            status = REC_STATUS.REC_CONTINUE;
             int sum = 0;
             for (int k = 0; k < bytes.Length - 1; k++)
             {
@@ -105,8 +103,7 @@ namespace fwupgrade
                 Address = (Address << 8) | bytes[k];
             }
             Data = bytes[(1 + addrLength)..(bytes.Length - 1)];
-            status = REC_STATUS.REC_COMPLETED;
-            return status;
+            return REC_STATUS.REC_COMPLETED;
         }
 
         private static int AddressLength(REC_TYPE _type)

@@ -157,11 +157,9 @@ namespace DeviceStandIn
                 ushort reg = mRegisters[8002 + k / 2];
                 payload[k] = (byte)(k % 2 == 0 ? reg >> 8 : reg);
             }
-            Handle handle = null;
-            if (payload.Length >= 2)
-            {
-                mHandles.TryGetValue((payload[0] << 8) | payload[1], out handle);
-            }
+            int fileId = payload.Length >= 2 ? (payload[0] << 8) | payload[1] : -1;
+            Handle handle;
+            mHandles.TryGetValue(fileId, out handle);
             Array.Clear(mRegisters, 8019, 256);
             Console.WriteLine("Device: command 0x" + code.ToString("X4") + " with " + payload.Length + " payload bytes");
             switch (code)
@@ -195,7 +193,7 @@ namespace DeviceStandIn
                     Reply(code, handle != null ? 0 : 1);
                     break;
                 case 0x0201:
-                    Reply(code, handle != null && mHandles.Remove((payload[0] << 8) | payload[1]) ? 0 : 1);
+                    Reply(code, handle != null && mHandles.Remove(fileId) ? 0 : 1);
                     break;
                 case 0x020C:
                     if (handle != null)
