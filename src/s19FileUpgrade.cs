@@ -229,6 +229,10 @@ namespace fwupgrade
             }
             catch (Exception)
             {
+                if (modbusClient != null)
+                {
+                    modbusClient.Disconnect();
+                }
                 SendUpgradeError("Couldn't establish connection with IP:" + mIpAddress);
                 return false;
             }
@@ -426,15 +430,17 @@ namespace fwupgrade
         }
         /// <summary>
         /// Repeats the status command up to 20 times at one-second intervals until the device stops
-        /// reporting "executing". The result of each poll goes out only through the callback. The
-        /// return value is false only when connecting fails or a Modbus call throws. If all 20
-        /// polls still show "executing", the loop ends without a final message.
+        /// reporting "executing". The result of each poll goes out through the callback. The
+        /// return value is false when connecting fails, a Modbus call throws or the device reports
+        /// a failure status. If all 20 polls still show "executing", the loop ends without a final
+        /// message. The connection is closed before returning.
         /// </summary>
         private bool ProcessDeliveryPackageStatus()
         {
+            bool _result = true;
+            ModbusClient modbusClient = null;
             try
             {
-                ModbusClient modbusClient = null;
                 try
                 {
                     modbusClient = new ModbusClient(mIpAddress, (int)mPort);		//Ip-Address and Port of Modbus-TCP-Server
@@ -487,6 +493,7 @@ namespace fwupgrade
                     {
                         //Some failure.
                         this.SendUpgradeError("Process delivery package status command failed. Status Code : " + nStatus.ToString());
+                        _result = false;
                         break;
                     }
                 }
@@ -494,9 +501,14 @@ namespace fwupgrade
             catch (Exception E)
             {
                 SendUpgradeError(E.Message);
-                return false;
+                _result = false;
             }
-            return true;
+            if (modbusClient != null)
+            {
+                modbusClient.Disconnect();
+                modbusClient = null;
+            }
+            return _result;
         }
         private S19UPGRADE_STATUS upgradefw_cms()
         {
@@ -670,6 +682,7 @@ namespace fwupgrade
                 if (!GetAddressMapping(_mapping, out _data))
                 {
                     SendUpgradeError("Parsing sddress mapping from the s19 file is failed.");
+                    modbusClient.Disconnect();
                     return S19UPGRADE_STATUS.S19UPGRADE_FAILED;
                 }
                 DateTime testStart = DateTime.Now;
@@ -684,6 +697,7 @@ namespace fwupgrade
                 if (s19rec.GetTotalRecords() != _data.Count)
                 {
                     SendUpgradeError("Mismatch found in S19 header and records.");
+                    modbusClient.Disconnect();
                     return S19UPGRADE_STATUS.S19UPGRADE_FAILED;
                 }
                 TimeSpan nParseTime = DateTime.Now - testStart;
@@ -1006,7 +1020,8 @@ namespace fwupgrade
         /// <summary>
         /// Writes the open command, waits one second, and checks that the reply is 0x0208 with
         /// status 0 and a value of 1 in the third register. It then reads a length register at 8021
-        /// that must be 1 and takes the file id from 8022. nFileId stays -1 on every failure.
+        /// that must be 1 and takes the file id from 8022; any other length closes the id at 8022.
+        /// nFileId stays -1 on every failure.
         /// </summary>
         private bool SendFileOpenCmd(ModbusClient _client, string _filename, byte _mode, TFS_DEVICE_ADDRESS _dev_addr, out int nFileId)
         {
@@ -1028,7 +1043,7 @@ namespace fwupgrade
                 else
                 {
                     log.Error("Missmatch in return length... Stopping downloadig");
-                    SendFileCloseCmd(_client, nFileId, _dev_addr);
+                    SendFileCloseCmd(_client, _client.ReadHoldingRegisters(8022, 1)[0], _dev_addr);
                     _result = false;
                 }
             }
@@ -1140,8 +1155,8 @@ namespace fwupgrade
         /// <summary>
         /// Polls the reply until it shows 0x0207 with status 0, then copies the length register and
         /// the data registers into _result. The first element of _result is the byte length. While
-        /// the whole second register equals 3, the method waits one second and polls again. Any
-        /// other reply returns false and leaves _result null.
+        /// the whole second register equals 3, the method waits one second and polls again, up to 60
+        /// polls in all. Any other reply returns false and leaves _result null.
         /// </summary>
         private bool SendGetFileAttributeCmd(ModbusClient _client, int _fileid, TFS_FILE_ATTRIBUTES _attr, TFS_DEVICE_ADDRESS _dev_addr, int _nRegCount, out int[] _result)
         {
@@ -1184,6 +1199,7 @@ namespace fwupgrade
                     if (result_cmd[1] == 3)
                     {
                         System.Threading.Thread.Sleep(1000);
+                        counter++;
                         continue;
                     }
                     else

@@ -91,6 +91,10 @@ namespace fwupgrade.Tests
             int executing = info.IndexOf("Process delivery package status command is executing.");
             Assert.True(executing >= 0);
             Assert.True(info.IndexOf("Process delivery package status command successful.") > executing);
+
+            mDevice.PackageStatus = 2;
+            Assert.False(Upgrade("sample.cms").ProcessDeliveryPackage());
+            Assert.True(Reported(S19UPGRADE_STATUS.S19UPGRADE_FAILED, "Process delivery package status command failed. Status Code : 2"));
         }
 
         [Fact]

@@ -37,6 +37,10 @@ namespace DeviceStandIn
         public Dictionary<string, DeviceFile> Files = new Dictionary<string, DeviceFile>();
         public bool BootMode;
         public int Port;
+        /// <summary>
+        /// The status that a package reports once it has stopped executing; 0 is finished.
+        /// </summary>
+        public int PackageStatus;
         private Dictionary<int, Handle> mHandles = new Dictionary<int, Handle>();
         private int mNextId = 1;
         private int mPackagePolls = -1;
@@ -211,7 +215,7 @@ namespace DeviceStandIn
                     Reply(code, package ? 0 : 1, 0);
                     break;
                 case 0xC4C1:
-                    int status = mPackagePolls < 0 ? 2 : (mPackagePolls++ == 0 ? 1 : 0);
+                    int status = mPackagePolls < 0 ? 2 : (mPackagePolls++ == 0 ? 1 : PackageStatus);
                     Reply(code, 0, 1, status << 8);
                     break;
                 default:
