@@ -392,7 +392,7 @@ namespace fwupgrade
                 //Sleep for 1Sec to finish restart the device.
                 this.SendUpgradeInfo("Sent process delivery package command to  - " + this.mIpAddress);
                 Thread.Sleep(1000);
-                // just read 3 bytes to get cmd and status code.
+                // just read 3 registers to get cmd and status code.
                 int[] _result = modbusClient.ReadHoldingRegisters(8019, 3);
                 // The mask keeps the low 16 bits, so a reply that arrives as a negative int still
                 // compares equal to 0xC4C9.
@@ -465,7 +465,7 @@ namespace fwupgrade
                     this.SendUpgradeInfo("Sent process delivery package status command to  - " + this.mIpAddress);
                     Thread.Sleep(1000);
 
-                    // just read 4 bytes to get cmd and status code.
+                    // just read 4 registers to get cmd and status code.
                     result_cmd = modbusClient.ReadHoldingRegisters(8019, 4);
 
                     int nStatus = 0;
@@ -803,7 +803,7 @@ namespace fwupgrade
                     int nTotalBytesinblock = 0;
                     // The records for one block are joined and cut into 120-byte chunks. The chunk
                     // index k restarts at 0 for each block.
-                    List<byte[]> srcbytelist = PrapareDataBlock(recList, out nTotalBytesinblock);
+                    List<byte[]> srcbytelist = PrepareDataBlock(recList, out nTotalBytesinblock);
                     TimeSpan nTaskTime = DateTime.Now - nTaskStartTime;
 
                     nTaskStartTime = DateTime.Now;
@@ -1236,9 +1236,9 @@ namespace fwupgrade
                     // Convert.ToUInt32 with base 16 throws on text that is not hexadecimal. The
                     // exception reaches upgradefw_s19's catch, which reports the message and fails
                     // the upload.
-                    UInt32 _uint = Convert.ToUInt32(_s[0], 16);
-                    UInt32 _uint1 = Convert.ToUInt32(_s[1], 16);
-                    MappingData m = new MappingData(_uint, _uint1);
+                    UInt32 _startaddr = Convert.ToUInt32(_s[0], 16);
+                    UInt32 _size = Convert.ToUInt32(_s[1], 16);
+                    MappingData m = new MappingData(_startaddr, _size);
                     _data.Add(m);
                 }
             }
@@ -1249,7 +1249,7 @@ namespace fwupgrade
         /// Joins the data of all records in order into one byte list and cuts it into chunks of 120
         /// bytes, with a shorter last chunk. nTotalBytes returns the joined length.
         /// </summary>
-        private List<byte[]> PrapareDataBlock(List<s19Record> _recs, out int nTotalBytes)
+        private List<byte[]> PrepareDataBlock(List<s19Record> _recs, out int nTotalBytes)
         {
             nTotalBytes = 0;
             List<byte[]> _ret = new List<byte[]>();
@@ -1317,7 +1317,7 @@ namespace fwupgrade
         /// up. The delay value goes straight to Thread.Sleep, so it is in milliseconds. A low byte
         /// of 22 in the second register is also accepted as success.
         /// </summary>
-        bool GetResponse(ModbusClient _client, TFS_DEVICE_ADDRESS _devtype, int _nobytesread, int[] _values, int _delayinsec, int _countermax)
+        bool GetResponse(ModbusClient _client, TFS_DEVICE_ADDRESS _devtype, int _nRegCount, int[] _values, int _delayinms, int _countermax)
         {
             int nCounter = 1;
 
@@ -1325,13 +1325,13 @@ namespace fwupgrade
             while (nCounter <= _countermax)
             {
                 bResult = false;
-                int[] result_cmd = _client.ReadHoldingRegisters(8019, _nobytesread);
+                int[] result_cmd = _client.ReadHoldingRegisters(8019, _nRegCount);
                 if (_values.SequenceEqual(result_cmd))
                 {
                     bResult = true;
                     break;
                 }
-                else if (bResult == false && _nobytesread >= 2)
+                else if (bResult == false && _nRegCount >= 2)
                 {
                     // The low byte of 22 is checked before the busy value. Any reply whose second
                     // register ends in that byte stops polling with success, whatever the first
@@ -1349,11 +1349,11 @@ namespace fwupgrade
                     {
                         //Counter increment.
                         nCounter = nCounter + 1;
-                        Thread.Sleep(_delayinsec);
+                        Thread.Sleep(_delayinms);
                         continue;
                     }
                 }
-                System.Threading.Thread.Sleep(_delayinsec);
+                System.Threading.Thread.Sleep(_delayinms);
                 nCounter = nCounter + 1;
 
             }
@@ -1435,7 +1435,7 @@ namespace fwupgrade
 
         /// <summary>
         /// Cuts a byte array into chunks of blockno bytes, with a shorter last chunk. Unlike
-        /// PrapareDataBlock, an empty array gives an empty list.
+        /// PrepareDataBlock, an empty array gives an empty list.
         /// </summary>
         List<byte[]> PrepareCMSRequestBlock(byte[] _srcarr, int blockno)
         {
