@@ -77,7 +77,7 @@ namespace fwupgrade
         /// </summary>
         public string Gets19FileVersion()
         {
-            string _ver = string.Empty; ;
+            string _ver = string.Empty;
             try
             {
                 s19HeaderInfo header = new s19HeaderInfo();
@@ -96,7 +96,7 @@ namespace fwupgrade
         /// </summary>
         string Gets19FileName()
         {
-            string _fname = string.Empty; ;
+            string _fname = string.Empty;
             try
             {
                 s19HeaderInfo header = new s19HeaderInfo();
@@ -468,11 +468,10 @@ namespace fwupgrade
                     // just read 4 registers to get cmd and status code.
                     result_cmd = modbusClient.ReadHoldingRegisters(8019, 4);
 
-                    int nStatus = 0;
-                    // The Int16 cast plus the 0xFFFF mask turns the fourth register into an
-                    // unsigned 16-bit value. The status is its high byte; for example, 0x0100
-                    // gives status 1 and 0x0000 gives status 0.
-                    nStatus = (Int16)result_cmd[3] & 0xFFFF;
+                    // The 0xFFFF mask turns the fourth register into an unsigned 16-bit value.
+                    // The status is its high byte; for example, 0x0100 gives status 1 and 0x0000
+                    // gives status 0.
+                    int nStatus = result_cmd[3] & 0xFFFF;
                     nStatus = (nStatus & 0xFF00) >> 8;
 
                     // A valid reply is 0xC4C1, 0, 1 in the first three registers. Status 1 means
@@ -798,15 +797,11 @@ namespace fwupgrade
                         SendUpgradeError("Seek operation failed.");
                         return S19UPGRADE_STATUS.S19UPGRADE_FAILED;
                     }
-                    DateTime nTaskStartTime = DateTime.Now;
                     List<s19Record> recList = s19rec.Gets19Records(v.BlockStartAddress);
                     int nTotalBytesinblock = 0;
                     // The records for one block are joined and cut into 120-byte chunks. The chunk
                     // index k restarts at 0 for each block.
                     List<byte[]> srcbytelist = PrepareDataBlock(recList, out nTotalBytesinblock);
-                    TimeSpan nTaskTime = DateTime.Now - nTaskStartTime;
-
-                    nTaskStartTime = DateTime.Now;
                     #region "Write content"
                     for (int k = 0; k < srcbytelist.Count; k++)
                     {
@@ -836,7 +831,6 @@ namespace fwupgrade
                         Console.WriteLine("Error found while writing.. Stop downloading");
                         break;
                     }
-                    nTaskTime = DateTime.Now - nTaskStartTime;
                     #endregion
                 }
                 #region "Send File close."
